@@ -1,0 +1,7 @@
+namespace ARSS.Components.CalibComponents
+{
+    public class CamVideoInfo
+    {
+        public int Width, Height, Stride;
+    }
+}
