@@ -65,9 +65,9 @@ namespace ARSS.Components
             // Calculate projection matrix... Step 1 - convert to GL style
             camFrustumGL[0, 0] = 2 * camFrustum[0, 0] / (width - 1);
             camFrustumGL[0, 1] = 2 * camFrustum[0, 1] / (width - 1);
-            // Maps the principal point from pixels in [0, width-1] to the GL range [-1, 1]. For
-            // width 640 and cx 319.5 the result is 0.
-            camFrustumGL[0, 2] = 2 * camFrustum[0, 2] / (width - 1) - 1.0;
+            // Maps the principal point from pixels in [0, width-1] to the GL range [-1, 1], negated
+            // as in row 1 since w is -z. For width 640 and cx 319.5 the result is 0.
+            camFrustumGL[0, 2] = -(2 * camFrustum[0, 2] / (width - 1) - 1.0);
             camFrustumGL[0, 3] = 0.0;
 
             camFrustumGL[1, 0] = 0.0;

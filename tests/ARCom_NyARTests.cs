@@ -54,6 +54,7 @@ public class ARCom_NyARTests
         double[] m = co.CameraMatrix;
         Assert.Equal(2 * 700.9514 / 639, m[0], 1e-5);
         Assert.Equal(2 * 726.0941 / 479, m[5], 1e-5);
+        Assert.Equal(1 - 2 * 316.5 / 639, m[8], 1e-5);
         Assert.Equal(2 * 241.5 / 479 - 1, m[9], 1e-5);
         Assert.Equal(-1.002, m[10], 1e-3);
         Assert.Equal(-1, m[11]);
