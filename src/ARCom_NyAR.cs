@@ -94,20 +94,20 @@ namespace ARSS.Components
             camMatrix[2] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][0] + camFrustumGL[2, 1] * camInertiaInvMat[1][0] + camFrustumGL[2, 2] * camInertiaInvMat[2][0]);
             camMatrix[3] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][0] + camFrustumGL[3, 1] * camInertiaInvMat[1][0] + camFrustumGL[3, 2] * camInertiaInvMat[2][0]);
 
-            camMatrix[4] = (float)(camFrustumGL[0, 1] * camInertiaInvMat[0][1] + camFrustumGL[0, 1] * camInertiaInvMat[1][1] + camFrustumGL[0, 2] * camInertiaInvMat[2][1]);
-            camMatrix[5] = (float)(camFrustumGL[1, 1] * camInertiaInvMat[0][1] + camFrustumGL[1, 1] * camInertiaInvMat[1][1] + camFrustumGL[1, 2] * camInertiaInvMat[2][1]);
-            camMatrix[6] = (float)(camFrustumGL[2, 1] * camInertiaInvMat[0][1] + camFrustumGL[2, 1] * camInertiaInvMat[1][1] + camFrustumGL[2, 2] * camInertiaInvMat[2][1]);
-            camMatrix[7] = (float)(camFrustumGL[3, 1] * camInertiaInvMat[0][1] + camFrustumGL[3, 1] * camInertiaInvMat[1][1] + camFrustumGL[3, 2] * camInertiaInvMat[2][1]);
+            camMatrix[4] = (float)(camFrustumGL[0, 0] * camInertiaInvMat[0][1] + camFrustumGL[0, 1] * camInertiaInvMat[1][1] + camFrustumGL[0, 2] * camInertiaInvMat[2][1]);
+            camMatrix[5] = (float)(camFrustumGL[1, 0] * camInertiaInvMat[0][1] + camFrustumGL[1, 1] * camInertiaInvMat[1][1] + camFrustumGL[1, 2] * camInertiaInvMat[2][1]);
+            camMatrix[6] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][1] + camFrustumGL[2, 1] * camInertiaInvMat[1][1] + camFrustumGL[2, 2] * camInertiaInvMat[2][1]);
+            camMatrix[7] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][1] + camFrustumGL[3, 1] * camInertiaInvMat[1][1] + camFrustumGL[3, 2] * camInertiaInvMat[2][1]);
 
-            camMatrix[8] = (float)(camFrustumGL[0, 2] * camInertiaInvMat[0][2] + camFrustumGL[0, 1] * camInertiaInvMat[1][2] + camFrustumGL[0, 2] * camInertiaInvMat[2][2]);
-            camMatrix[9] = (float)(camFrustumGL[1, 2] * camInertiaInvMat[0][2] + camFrustumGL[1, 1] * camInertiaInvMat[1][2] + camFrustumGL[1, 2] * camInertiaInvMat[2][2]);
-            camMatrix[10] = (float)(camFrustumGL[2, 2] * camInertiaInvMat[0][2] + camFrustumGL[2, 1] * camInertiaInvMat[1][2] + camFrustumGL[2, 2] * camInertiaInvMat[2][2]);
-            camMatrix[11] = (float)(camFrustumGL[3, 2] * camInertiaInvMat[0][2] + camFrustumGL[3, 1] * camInertiaInvMat[1][2] + camFrustumGL[3, 2] * camInertiaInvMat[2][2]);
+            camMatrix[8] = (float)(camFrustumGL[0, 0] * camInertiaInvMat[0][2] + camFrustumGL[0, 1] * camInertiaInvMat[1][2] + camFrustumGL[0, 2] * camInertiaInvMat[2][2]);
+            camMatrix[9] = (float)(camFrustumGL[1, 0] * camInertiaInvMat[0][2] + camFrustumGL[1, 1] * camInertiaInvMat[1][2] + camFrustumGL[1, 2] * camInertiaInvMat[2][2]);
+            camMatrix[10] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][2] + camFrustumGL[2, 1] * camInertiaInvMat[1][2] + camFrustumGL[2, 2] * camInertiaInvMat[2][2]);
+            camMatrix[11] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][2] + camFrustumGL[3, 1] * camInertiaInvMat[1][2] + camFrustumGL[3, 2] * camInertiaInvMat[2][2]);
 
-            camMatrix[12] = (float)(camFrustumGL[0, 3] * camInertiaInvMat[0][3] + camFrustumGL[0, 1] * camInertiaInvMat[1][3] + camFrustumGL[0, 2] * camInertiaInvMat[2][3] + camFrustumGL[0, 3]);
-            camMatrix[13] = (float)(camFrustumGL[1, 3] * camInertiaInvMat[0][3] + camFrustumGL[1, 1] * camInertiaInvMat[1][3] + camFrustumGL[1, 2] * camInertiaInvMat[2][3] + camFrustumGL[1, 3]);
-            camMatrix[14] = (float)(camFrustumGL[2, 3] * camInertiaInvMat[0][3] + camFrustumGL[2, 1] * camInertiaInvMat[1][3] + camFrustumGL[2, 2] * camInertiaInvMat[2][3] + camFrustumGL[2, 3]);
-            camMatrix[15] = (float)(camFrustumGL[3, 3] * camInertiaInvMat[0][3] + camFrustumGL[3, 1] * camInertiaInvMat[1][3] + camFrustumGL[3, 2] * camInertiaInvMat[2][3] + camFrustumGL[3, 3]);
+            camMatrix[12] = (float)(camFrustumGL[0, 0] * camInertiaInvMat[0][3] + camFrustumGL[0, 1] * camInertiaInvMat[1][3] + camFrustumGL[0, 2] * camInertiaInvMat[2][3] + camFrustumGL[0, 3]);
+            camMatrix[13] = (float)(camFrustumGL[1, 0] * camInertiaInvMat[0][3] + camFrustumGL[1, 1] * camInertiaInvMat[1][3] + camFrustumGL[1, 2] * camInertiaInvMat[2][3] + camFrustumGL[1, 3]);
+            camMatrix[14] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][3] + camFrustumGL[2, 1] * camInertiaInvMat[1][3] + camFrustumGL[2, 2] * camInertiaInvMat[2][3] + camFrustumGL[2, 3]);
+            camMatrix[15] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][3] + camFrustumGL[3, 1] * camInertiaInvMat[1][3] + camFrustumGL[3, 2] * camInertiaInvMat[2][3] + camFrustumGL[3, 3]);
 
             return camMatrix;
         }

@@ -5,6 +5,7 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using jp.nyatla.nyartoolkit.cs.core;
 using Xunit;
 
 public class ARCom_NyARTests
@@ -40,6 +41,22 @@ public class ARCom_NyARTests
         return f;
     }
 
+    class Frustum : ARCom_NyAR
+    {
+        public double[] Of(NyARParam p) => GetCameraFrustum(p);
+    }
+
+    // The column-major GL array as a System.Numerics matrix, which holds it transposed
+    static Matrix4x4 Gl(double[] m)
+    {
+        Matrix4x4 g = default;
+        for (int i = 0; i < 16; i++)
+        {
+            g[i / 4, i % 4] = (float)m[i];
+        }
+        return g;
+    }
+
     public ARCom_NyARTests()
     {
         File.WriteAllText("marker.patt", string.Join(" ", Enumerable.Range(0, 4 * 3 * 256)
@@ -59,6 +76,22 @@ public class ARCom_NyARTests
         Assert.Equal(-1.002, m[10], 1e-3);
         Assert.Equal(-1, m[11]);
         Assert.Equal(-2.002, m[14], 1e-3);
+
+        // A calibration with the camera turned and moved gives the same projection times that pose
+        Matrix4x4 pose = Matrix4x4.CreateFromYawPitchRoll(0.3f, 0.2f, 0.1f) * Matrix4x4.CreateTranslation(10, 20, 30);
+        NyARParam param = new NyARParam();
+        param.loadARParamFromFile("data/camera_para.dat");
+        double[][] p = param.getPerspectiveProjectionMatrix().getArray();
+        for (int i = 0; i < 3; i++)
+        {
+            p[i] = Enumerable.Range(0, 4).Select(c => Enumerable.Range(0, 4).Sum(k => p[i][k] * pose[c, k])).ToArray();
+        }
+        param.changeScreenSize(W, H);
+        Matrix4x4 expected = pose * Gl(m), moved = Gl(new Frustum().Of(param));
+        for (int i = 0; i < 16; i++)
+        {
+            Assert.Equal(expected[i / 4, i % 4], moved[i / 4, i % 4], 1e-3f);
+        }
     }
 
     [Fact]
