@@ -30,7 +30,7 @@ namespace ARSS.Components
         {
             double[] camMatrix = new double[16];
 
-            NyARMat camInertiaInv = new NyARMat(3, 4);
+            NyARMat camTransMat = new NyARMat(3, 4);
             NyARMat camFrustumMat = new NyARMat(3, 4);
             double[,] camFrustum = new double[3, 3];
             double[,] camFrustumGL = new double[4, 4];
@@ -40,15 +40,15 @@ namespace ARSS.Components
             width = scrSize.w;
             height = scrSize.h;
 
-            arParam.getPerspectiveProjectionMatrix().decompMat(camFrustumMat, camInertiaInv);
-            double[][] camFurtumMat = camFrustumMat.getArray();
-            double[][] camInertiaInvMat = camInertiaInv.getArray();
+            arParam.getPerspectiveProjectionMatrix().decompMat(camFrustumMat, camTransMat);
+            double[][] camFrustumArr = camFrustumMat.getArray();
+            double[][] camTransArr = camTransMat.getArray();
             // Make camera frustum RH-coords
             for (i = 0; i < 4; i++)
             {
                 // Flips the image y axis so rows count up from the bottom: row 1 becomes
                 // (height-1)*row2 - row1. With height 480, pixel row 0 maps to 479.
-                camFurtumMat[1][i] = (height - 1) * camFurtumMat[2][i] - camFurtumMat[1][i];
+                camFrustumArr[1][i] = (height - 1) * camFrustumArr[2][i] - camFrustumArr[1][i];
             }
 
             // renormalize camera matrix
@@ -58,7 +58,7 @@ namespace ARSS.Components
                 {
                     // Divides by element [2][2] so it becomes 1. The projection is only defined up
                     // to scale, and the GL conversion below assumes this normalisation.
-                    camFrustum[i, j] = camFurtumMat[i][j] / camFurtumMat[2][2];
+                    camFrustum[i, j] = camFrustumArr[i][j] / camFrustumArr[2][2];
                 }
             }
 
@@ -89,25 +89,25 @@ namespace ARSS.Components
             camFrustumGL[3, 3] = 0.0;
 
             // Projection Matrix Step2 - Premultiply with camera position
-            camMatrix[0] = (float)(camFrustumGL[0, 0] * camInertiaInvMat[0][0] + camFrustumGL[0, 1] * camInertiaInvMat[1][0] + camFrustumGL[0, 2] * camInertiaInvMat[2][0]);
-            camMatrix[1] = (float)(camFrustumGL[1, 0] * camInertiaInvMat[0][0] + camFrustumGL[1, 1] * camInertiaInvMat[1][0] + camFrustumGL[1, 2] * camInertiaInvMat[2][0]);
-            camMatrix[2] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][0] + camFrustumGL[2, 1] * camInertiaInvMat[1][0] + camFrustumGL[2, 2] * camInertiaInvMat[2][0]);
-            camMatrix[3] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][0] + camFrustumGL[3, 1] * camInertiaInvMat[1][0] + camFrustumGL[3, 2] * camInertiaInvMat[2][0]);
+            camMatrix[0] = (float)(camFrustumGL[0, 0] * camTransArr[0][0] + camFrustumGL[0, 1] * camTransArr[1][0] + camFrustumGL[0, 2] * camTransArr[2][0]);
+            camMatrix[1] = (float)(camFrustumGL[1, 0] * camTransArr[0][0] + camFrustumGL[1, 1] * camTransArr[1][0] + camFrustumGL[1, 2] * camTransArr[2][0]);
+            camMatrix[2] = (float)(camFrustumGL[2, 0] * camTransArr[0][0] + camFrustumGL[2, 1] * camTransArr[1][0] + camFrustumGL[2, 2] * camTransArr[2][0]);
+            camMatrix[3] = (float)(camFrustumGL[3, 0] * camTransArr[0][0] + camFrustumGL[3, 1] * camTransArr[1][0] + camFrustumGL[3, 2] * camTransArr[2][0]);
 
-            camMatrix[4] = (float)(camFrustumGL[0, 0] * camInertiaInvMat[0][1] + camFrustumGL[0, 1] * camInertiaInvMat[1][1] + camFrustumGL[0, 2] * camInertiaInvMat[2][1]);
-            camMatrix[5] = (float)(camFrustumGL[1, 0] * camInertiaInvMat[0][1] + camFrustumGL[1, 1] * camInertiaInvMat[1][1] + camFrustumGL[1, 2] * camInertiaInvMat[2][1]);
-            camMatrix[6] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][1] + camFrustumGL[2, 1] * camInertiaInvMat[1][1] + camFrustumGL[2, 2] * camInertiaInvMat[2][1]);
-            camMatrix[7] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][1] + camFrustumGL[3, 1] * camInertiaInvMat[1][1] + camFrustumGL[3, 2] * camInertiaInvMat[2][1]);
+            camMatrix[4] = (float)(camFrustumGL[0, 0] * camTransArr[0][1] + camFrustumGL[0, 1] * camTransArr[1][1] + camFrustumGL[0, 2] * camTransArr[2][1]);
+            camMatrix[5] = (float)(camFrustumGL[1, 0] * camTransArr[0][1] + camFrustumGL[1, 1] * camTransArr[1][1] + camFrustumGL[1, 2] * camTransArr[2][1]);
+            camMatrix[6] = (float)(camFrustumGL[2, 0] * camTransArr[0][1] + camFrustumGL[2, 1] * camTransArr[1][1] + camFrustumGL[2, 2] * camTransArr[2][1]);
+            camMatrix[7] = (float)(camFrustumGL[3, 0] * camTransArr[0][1] + camFrustumGL[3, 1] * camTransArr[1][1] + camFrustumGL[3, 2] * camTransArr[2][1]);
 
-            camMatrix[8] = (float)(camFrustumGL[0, 0] * camInertiaInvMat[0][2] + camFrustumGL[0, 1] * camInertiaInvMat[1][2] + camFrustumGL[0, 2] * camInertiaInvMat[2][2]);
-            camMatrix[9] = (float)(camFrustumGL[1, 0] * camInertiaInvMat[0][2] + camFrustumGL[1, 1] * camInertiaInvMat[1][2] + camFrustumGL[1, 2] * camInertiaInvMat[2][2]);
-            camMatrix[10] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][2] + camFrustumGL[2, 1] * camInertiaInvMat[1][2] + camFrustumGL[2, 2] * camInertiaInvMat[2][2]);
-            camMatrix[11] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][2] + camFrustumGL[3, 1] * camInertiaInvMat[1][2] + camFrustumGL[3, 2] * camInertiaInvMat[2][2]);
+            camMatrix[8] = (float)(camFrustumGL[0, 0] * camTransArr[0][2] + camFrustumGL[0, 1] * camTransArr[1][2] + camFrustumGL[0, 2] * camTransArr[2][2]);
+            camMatrix[9] = (float)(camFrustumGL[1, 0] * camTransArr[0][2] + camFrustumGL[1, 1] * camTransArr[1][2] + camFrustumGL[1, 2] * camTransArr[2][2]);
+            camMatrix[10] = (float)(camFrustumGL[2, 0] * camTransArr[0][2] + camFrustumGL[2, 1] * camTransArr[1][2] + camFrustumGL[2, 2] * camTransArr[2][2]);
+            camMatrix[11] = (float)(camFrustumGL[3, 0] * camTransArr[0][2] + camFrustumGL[3, 1] * camTransArr[1][2] + camFrustumGL[3, 2] * camTransArr[2][2]);
 
-            camMatrix[12] = (float)(camFrustumGL[0, 0] * camInertiaInvMat[0][3] + camFrustumGL[0, 1] * camInertiaInvMat[1][3] + camFrustumGL[0, 2] * camInertiaInvMat[2][3] + camFrustumGL[0, 3]);
-            camMatrix[13] = (float)(camFrustumGL[1, 0] * camInertiaInvMat[0][3] + camFrustumGL[1, 1] * camInertiaInvMat[1][3] + camFrustumGL[1, 2] * camInertiaInvMat[2][3] + camFrustumGL[1, 3]);
-            camMatrix[14] = (float)(camFrustumGL[2, 0] * camInertiaInvMat[0][3] + camFrustumGL[2, 1] * camInertiaInvMat[1][3] + camFrustumGL[2, 2] * camInertiaInvMat[2][3] + camFrustumGL[2, 3]);
-            camMatrix[15] = (float)(camFrustumGL[3, 0] * camInertiaInvMat[0][3] + camFrustumGL[3, 1] * camInertiaInvMat[1][3] + camFrustumGL[3, 2] * camInertiaInvMat[2][3] + camFrustumGL[3, 3]);
+            camMatrix[12] = (float)(camFrustumGL[0, 0] * camTransArr[0][3] + camFrustumGL[0, 1] * camTransArr[1][3] + camFrustumGL[0, 2] * camTransArr[2][3] + camFrustumGL[0, 3]);
+            camMatrix[13] = (float)(camFrustumGL[1, 0] * camTransArr[0][3] + camFrustumGL[1, 1] * camTransArr[1][3] + camFrustumGL[1, 2] * camTransArr[2][3] + camFrustumGL[1, 3]);
+            camMatrix[14] = (float)(camFrustumGL[2, 0] * camTransArr[0][3] + camFrustumGL[2, 1] * camTransArr[1][3] + camFrustumGL[2, 2] * camTransArr[2][3] + camFrustumGL[2, 3]);
+            camMatrix[15] = (float)(camFrustumGL[3, 0] * camTransArr[0][3] + camFrustumGL[3, 1] * camTransArr[1][3] + camFrustumGL[3, 2] * camTransArr[2][3] + camFrustumGL[3, 3]);
 
             return camMatrix;
         }
