@@ -9,7 +9,7 @@ namespace ARSS.Components
 
         public abstract event Coordinator.ARUpdateHandler ARUpdateEvent;
 
-        public abstract void Init(int vidWdth, int vidHeight, string boardCfg, string actionCfg, Coordinator co, CamVideoInfo cam);
+        public abstract void Init(int vidWidth, int vidHeight, string boardCfg, string actionCfg, Coordinator co, CamVideoInfo cam);
 
         public abstract void OnCameraUpdate(byte[] _buffer);
 

@@ -114,14 +114,14 @@ namespace ARSS.Components
 
         public override event Coordinator.ARUpdateHandler ARUpdateEvent;
 
-        public override void Init(int vidWdth, int vidHeight, string boardCfg, string actionCfg, Coordinator co, CamVideoInfo cam)
+        public override void Init(int vidWidth, int vidHeight, string boardCfg, string actionCfg, Coordinator co, CamVideoInfo cam)
         {
             CalcResults = new ArrayList();
             NyARParam param = new NyARParam();
             param.loadARParamFromFile(camFile);
             // Must run before GetCameraFrustum, which reads the screen size back from the
             // parameters.
-            param.changeScreenSize(vidWdth, vidHeight);
+            param.changeScreenSize(vidWidth, vidHeight);
 
             double[] camMatrix = GetCameraFrustum(param);
             co.AlignCamera(camMatrix); 
